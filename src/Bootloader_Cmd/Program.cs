@@ -13,7 +13,7 @@ namespace Bootloader_Cmd
         {
             string AppFile= null;
             string FontFile = null;
-            bool REboot = true;
+            bool REboot = false;
             foreach (string arg in args)
             {
                 if (arg.ToLower().EndsWith(".bprt"))
@@ -24,8 +24,6 @@ namespace Bootloader_Cmd
                 {
                     FontFile = arg;
                 }
-                // REboot already starts true, so "-r" changes nothing and the printer is rebooted
-                // after every upgrade attempt.
                 if (arg.ToLower().EndsWith("-r"))
                 {
                     REboot = true;

@@ -78,9 +78,9 @@ namespace Dalrevex.Utils
                 return r;
             }
 
-            // On this failure path the device is left open; only the success path closes it.
             if (UpdataonefileToUsb(_Updata, ProgressChange) != 0)
             {
+                _boot.Close();
                 r = -1;
                 return r;
             }
