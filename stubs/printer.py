@@ -48,7 +48,7 @@ class Device:
         self.next_index = 0
 
     def answer(self, cmd, para):
-        """Returns the reply parameters, status first, or None for no reply."""
+        """Returns the reply parameters, status first (7, reboot, is handled by the caller)."""
         if cmd == 2:
             return b"\x00" + INFO.encode("ascii")
         if cmd in (3, 6):

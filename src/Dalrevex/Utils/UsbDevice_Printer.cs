@@ -99,7 +99,7 @@ namespace Dalrevex.Utils
             public short revents;
         }
 
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         static extern int poll([In, Out] PollFd[] fds, UIntPtr nfds, int timeout);
 
         bool Wait(short events, int timeout)
