@@ -34,6 +34,7 @@ namespace Bootloader_Cmd.Tests
             Assert.Equal(data.Skip(512), ud.GetPacket(2));
             Assert.Equal(600u, ud.EndAddr);
             Assert.Equal((uint)data.Sum(b => b), ud.Chack);
+            Assert.Equal(-1, new Updata().ReadFile(0, new byte[0]));
         }
 
         [Fact]

@@ -312,9 +312,7 @@ namespace Dalrevex.Utils
                 {
                     ProgressChange?.Invoke(100, "查询参数成功");
                     var inf = new DeviceInfo();
-                    // Unlike the first query, the status byte is not stripped here, so it becomes
-                    // part of the parsed text.
-                    inf.GetDeviceInf(pkback);
+                    inf.GetDeviceInf(pkback[1..]);
 
                 }
                 else

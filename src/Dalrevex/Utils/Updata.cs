@@ -34,6 +34,8 @@ namespace Dalrevex.Utils
             _StartAddr = Staraddr;
 
             _DataLen = (uint)filedata.Length;
+            if (_DataLen == 0)
+                return -1;
             // EndAddr is exclusive: a 600-byte file at 0 gives end 600 and 3 packets of 256, 256
             // and 88 bytes.
             _EndAddr = _StartAddr + _DataLen;
@@ -57,8 +59,7 @@ namespace Dalrevex.Utils
                     _PacketData[i][j] = filedata[(256 * i) + j];
                 }
             }
-            // The last packet is full when the length divides by 256. An empty file gives zero
-            // packets, and _PacketNum - 1 then wraps.
+            // The last packet is full when the length divides by 256.
             if ((_DataLen % 256) == 0)
             {
                 _PacketData[_PacketNum - 1] = new byte[256];
