@@ -194,11 +194,11 @@ namespace Dalrevex.Utils
             //===========数据===========
             ProgressChange?.Invoke(100, "发送数据");
             string cmdinf = "";
-            if (ud.FlashSel == 0)
+            if (ud.FlashSel == (byte)FlashSel.FlashSel_app)
             {
                 cmdinf = "发送app";
             }
-            else if (ud.FlashSel == 1)
+            else if (ud.FlashSel == (byte)FlashSel.FlashSel_font)
             {
                 cmdinf = "发送字库";
 
@@ -258,7 +258,7 @@ namespace Dalrevex.Utils
             int ChackTimeout;
             // The font area gets a longer timeout because the device checksums the whole range
             // before it replies.
-            if (ud.FlashSel == 0)
+            if (ud.FlashSel == (byte)FlashSel.FlashSel_app)
                 ChackTimeout = 2000;
             else
                 ChackTimeout = 10000;
