@@ -33,7 +33,6 @@ namespace Dalrevex.Utils
         /// </summary>
         public static int Upgrade(string path, ProgressChangeDele ProgressChange, FlashSel flashSel)
         {
-            int r = 0;
             _Updata = new Updata();
             _Updata.BeiZhu = "APP ";
             _Updata.FileName = path;
@@ -63,8 +62,7 @@ namespace Dalrevex.Utils
             else
             {
                 ProgressChange?.Invoke(0, "文件读取失败");
-                r = -1;
-                return r;
+                return -1;
             }
 
             if (_boot.Open())
@@ -74,19 +72,17 @@ namespace Dalrevex.Utils
             else
             {
                 ProgressChange?.Invoke(0, "USB打开失败");
-                r = -1;
-                return r;
+                return -1;
             }
 
             if (UpdataonefileToUsb(_Updata, ProgressChange) != 0)
             {
                 _boot.Close();
-                r = -1;
-                return r;
+                return -1;
             }
             _boot.Close();
             ProgressChange?.Invoke(100, "升级完成");
-            return r;
+            return 0;
 
         }
         /// <summary>
@@ -121,8 +117,7 @@ namespace Dalrevex.Utils
         }
         public static int SendComm(byte Type, out byte[] redata, int readlength, int readTimeout)
         {
-            byte[] Para = new byte[0];
-            return SendComm(Type, Para, out redata, readlength, readTimeout);
+            return SendComm(Type, new byte[0], out redata, readlength, readTimeout);
         }
         //升级一个文件到主板
         private static int UpdataonefileToUsb(Updata ud, ProgressChangeDele ProgressChange)
@@ -337,9 +332,8 @@ namespace Dalrevex.Utils
         /// </summary>
         public static void Reboot()
         {
-            byte[] Redatabuff = null;
             _boot.Open();
-            SendComm(7, out Redatabuff, 100, 100);
+            SendComm(7, out _, 100, 100);
             _boot.Close();
 
         }

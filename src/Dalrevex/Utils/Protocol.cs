@@ -48,8 +48,7 @@ namespace Dalrevex.Utils
         }
         public static byte[] Package(byte Type)
         {
-            byte[] Para = new byte[0];
-            return Package(Type, Para, 0);
+            return Package(Type, new byte[0], 0);
         }
 
         public static int AnalyzePacket(byte[] Data, out byte Type, out byte[] Para)
